@@ -791,7 +791,7 @@ namespace DalroNor
                                         if (connectAttempt < connectAttemptsPerBind)
                                         {
                                             // Wait a little while to give the server-side a chance to get its act together if need be.
-                                            Thread.Sleep(1000);
+                                            Thread.Sleep(SleepTimeBetweenAttemptsToConnect);
                                         }
                                         else
                                         {
@@ -802,7 +802,7 @@ namespace DalroNor
                                             if (bindAndConnectAttempts < maximumConnectAttempts)
                                             {
                                                 // Wait a little while to give the server-side a chance to get its act together if need be.
-                                                Thread.Sleep(3000);
+                                                Thread.Sleep(SleepTimeBetweenAttemptsToBindAndConnect);
                                             }
                                         }
                                     }
@@ -817,7 +817,7 @@ namespace DalroNor
                                 if (bindAndConnectAttempts < maximumConnectAttempts)
                                 {
                                     // Wait a little while to give the server-side a chance to get its act together if need be.
-                                    Thread.Sleep(1000);
+                                    Thread.Sleep(SleepTimeBetweenAttemptsToBind);
                                 }
                             }
                             // End of "if ConnectedClient.IsBound"

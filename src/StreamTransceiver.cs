@@ -224,9 +224,9 @@ namespace DalroNor
 				cc = 0xCC;
 				// Must stay equal to the struct size minus six if fields are added.
 				dataLength = 6;
-				// 0x3F is the query's command byte. The receiver maps reply type 0x20 to 0xA0
-				// separately.
-				command = 0x3F;
+				// 0x20 is the Whazzup command byte; its reply is 0x20 | 0x80 = 0xA0, and the
+				// receiver sizes type 0x20 as that reply.
+				command = 0x20;
 				controlPort = controlPortNumber;
 				etx = 0x03;
 				// Always sent as zero; no checksum is computed for this command here.

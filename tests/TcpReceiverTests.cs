@@ -69,5 +69,14 @@ namespace DalroNor.Tests
             Assert.Empty(SendAndReceive(new byte[0], 128, 500));
             Assert.True(watch.ElapsedMilliseconds >= 400);
         }
+
+        [Fact]
+        public void AWhazzupCommandIsReceivedWhole()
+        {
+            byte[] received = SendAndReceive(new StreamTransceiver.CommandWhazzup(3).ToBytes(), 128, 2000);
+
+            Assert.Equal(12, received.Length);
+            Assert.Equal(0x20, new StreamTransceiver.CommandWhazzup().FromBytes(received).command);
+        }
     }
 }
