@@ -123,7 +123,6 @@ namespace DalroNor.Stubs
                     }
 
                     ushort result = 0;
-                    int bytesReceived = (int)image.Length;
                     if (command.sequence == 0)
                     {
                         bool wasApplication;
@@ -141,7 +140,6 @@ namespace DalroNor.Stubs
                             result = BootLoaderSignature;
                             image.SetLength(0);
                             packets = 0;
-                            bytesReceived = 0;
                         }
                     }
                     else if (command.sequence == -1)
@@ -152,13 +150,11 @@ namespace DalroNor.Stubs
                     else if (command.sequence != packets + 1 || image.Length + data.Length > Capacity)
                     {
                         result = Refused;
-                        bytesReceived = Capacity;
                     }
                     else
                     {
                         image.Write(data, 0, data.Length);
                         packets++;
-                        bytesReceived = (int)image.Length;
                     }
 
                     StreamTransceiver.ReplyFirmware reply = new StreamTransceiver.ReplyFirmware
@@ -171,7 +167,9 @@ namespace DalroNor.Stubs
                         reply = (byte)(command.command | 0x80),
                         controlPort_echo = command.controlPort,
                         result = result,
-                        firmwareBytesReceived = (ushort)bytesReceived
+                        // A refusal tells the most firmware bytes allowed, any other reply
+                        // the bytes held so far.
+                        firmwareBytesReceived = (ushort)(result == Refused ? Capacity : image.Length)
                     };
                     byte[] replyBytes = reply.ToBytes();
                     stream.Write(replyBytes, 0, replyBytes.Length);
