@@ -166,7 +166,10 @@ namespace DalroNor
                 // a full failure it ends one past the limit.
                 while ( (!connectedToBootLoader) && (opCount++ < maximumOperationAttempts) )
                 {
-                    FlashLoaderClient = ConnectToAControllerServer(LocalEndpoint, FlashLoaderEndpoint, maximumConnectAttempts);
+                    // Only the first pass connects here. Later passes use the connection that the
+                    // previous pass opened after closing its own.
+                    if (FlashLoaderClient == null)
+                        FlashLoaderClient = ConnectToAControllerServer(LocalEndpoint, FlashLoaderEndpoint, maximumConnectAttempts);
                     if (FlashLoaderClient == null || !FlashLoaderClient.Connected)
                     {
                         if (FlashLoaderClient == null)
@@ -176,6 +179,7 @@ namespace DalroNor
                         else
                         {
                             System.Diagnostics.Debug.WriteLine("ConnectToAControllerServer failed, and returned an unconnected TCP client for the initial stage of processing.");
+                            FlashLoaderClient.Close();
                         }
                         return -2;
                     }
@@ -253,9 +257,8 @@ namespace DalroNor
                                 Thread.Sleep(3000);
                                 System.Diagnostics.Debug.WriteLine("Continue after having returning from a 3 second Sleep().");
 
-                                // This raises the attempt count for the reconnect here and also
-                                // for every later pass of the outer loop, because the loop reuses
-                                // maximumConnectAttempts.
+                                // This raises the attempt count for the reconnect here, which
+                                // opens the connection that the next pass of the loop uses.
                                 maximumConnectAttempts = 6;
                                 System.Diagnostics.Debug.WriteLine("Try up to " + maximumConnectAttempts.ToString() + " times to connect to the controller's flash loader server again.");
                                 FlashLoaderClient = ConnectToAControllerServer(LocalEndpoint, FlashLoaderEndpoint, maximumConnectAttempts);
@@ -268,6 +271,7 @@ namespace DalroNor
                                     else
                                     {
                                         System.Diagnostics.Debug.WriteLine("ConnectToAControllerServer failed, and returned an unconnected TCP client for the final stage of processing.");
+                                        FlashLoaderClient.Close();
                                     }
                                     return -3;
                                 }
@@ -283,12 +287,15 @@ namespace DalroNor
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine("An exception occurred trying to do a firmware update: " + e.Message + ".");
+                if (FlashLoaderClient != null)
+                    FlashLoaderClient.Close();
                 return -4;
             }
 
             if (!connectedToBootLoader)
             {
                 System.Diagnostics.Debug.WriteLine("Sorry, we were unable to contact the boot loader after " + opCount + " tries.  No firmware was loaded.");
+                FlashLoaderClient.Close();
                 return -5;
             }
 
@@ -508,12 +515,13 @@ namespace DalroNor
 
                 System.Diagnostics.Debug.WriteLine("Close the connection.");
                 // The connection is closed on both the success path and the error path. The early
-                // returns above leave it to be closed elsewhere, or not at all.
+                // returns close it themselves.
                 FlashLoaderClient.Close();
             }
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine("An exception occurred trying to read and transmit the firmware file: " + e.Message);
+                FlashLoaderClient.Close();
                 return -9;
             }
 
@@ -837,6 +845,8 @@ namespace DalroNor
 
                     if ((!createdTcpClient) && (bindAndConnectAttempts > 0) && (bindAndConnectAttempts < maximumConnectAttempts))
                     {
+                        if (tcpClient != null)
+                            tcpClient.Close();
                         tcpClient = null;
 
                         System.Diagnostics.Debug.WriteLine("Having (disposed?) and closed and nullified everything, try again with a new TcpClient.");

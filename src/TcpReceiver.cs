@@ -105,8 +105,14 @@ namespace DalroNor
 					try
 					{
 						// Reads one byte at a time so no bytes past the computed message end are
-						// taken from the stream.
-						bytesRead = bytesRead + tcpClientStream.Read(buffer, bytesRead, 1); // 0 == Nothing was received within the (current) time limit?
+						// taken from the stream. Read returns 0 once the peer has closed the
+						// connection, and the bytes gathered so far are returned.
+						int count = tcpClientStream.Read(buffer, bytesRead, 1);
+						if (count == 0)
+						{
+							break;
+						}
+						bytesRead = bytesRead + count;
 					}
 					catch (System.Net.Sockets.SocketException sktEx)
 					{

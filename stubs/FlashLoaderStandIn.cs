@@ -12,9 +12,8 @@ using System.Threading;
 namespace DalroNor.Stubs
 {
     /// <summary>
-    /// A stand-in for the controller's flash loader server. Each connection is served on its own
-    /// thread, since during the hand-over from the application the client opens a new connection
-    /// while an earlier one is still open.
+    /// A stand-in for the controller's flash loader server. Like the controller's, it serves one
+    /// client at a time: a later connection waits until the one before it is closed.
     /// </summary>
     public class FlashLoaderStandIn
     {
@@ -92,12 +91,16 @@ namespace DalroNor.Stubs
                     {
                         Connections.Add(connection);
                     }
-                    new Thread(() => Serve(connection)) { IsBackground = true }.Start();
+                    Serve(connection);
                 }
             }
             catch (SocketException)
             {
                 // The listener was stopped.
+            }
+            catch (InvalidOperationException)
+            {
+                // The listener was stopped while a connection was served.
             }
         }
 

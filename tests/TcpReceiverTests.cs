@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DalroNor.Tests
@@ -10,7 +11,7 @@ namespace DalroNor.Tests
         /// <summary>
         /// Sends the bytes from a peer on 127.0.0.1 and receives them with ReceiveTcpStreamData.
         /// </summary>
-        static byte[] SendAndReceive(byte[] sent, int maximumBytesToRead, int timeoutMilliseconds)
+        static byte[] SendAndReceive(byte[] sent, int maximumBytesToRead, int timeoutMilliseconds, bool closeAfterSending = false)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -22,6 +23,10 @@ namespace DalroNor.Tests
                     using (var peer = listener.AcceptTcpClient())
                     {
                         peer.GetStream().Write(sent, 0, sent.Length);
+                        if (closeAfterSending)
+                        {
+                            peer.Client.Shutdown(SocketShutdown.Send);
+                        }
                         return new TcpReceiver().ReceiveTcpStreamData(client, 7, maximumBytesToRead, timeoutMilliseconds);
                     }
                 }
@@ -68,6 +73,15 @@ namespace DalroNor.Tests
             var watch = Stopwatch.StartNew();
             Assert.Empty(SendAndReceive(new byte[0], 128, 500));
             Assert.True(watch.ElapsedMilliseconds >= 400);
+        }
+
+        [Fact]
+        public void APeerThatClosesMidMessageGivesTheBytesThatArrived()
+        {
+            Task<byte[]> receive = Task.Run(() => SendAndReceive(Message(0x81, 9), 128, 2000, true));
+
+            Assert.True(receive.Wait(5000));
+            Assert.Equal(9, receive.Result.Length);
         }
 
         [Fact]
