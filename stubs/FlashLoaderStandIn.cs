@@ -128,12 +128,8 @@ namespace DalroNor.Stubs
                     ushort result = 0;
                     if (command.sequence == 0)
                     {
-                        bool wasApplication;
-                        lock (Connections)
-                        {
-                            wasApplication = ApplicationMode;
-                            ApplicationMode = false;
-                        }
+                        bool wasApplication = ApplicationMode;
+                        ApplicationMode = false;
                         if (wasApplication)
                         {
                             result = ApplicationSignature;
