@@ -716,7 +716,7 @@ namespace DalroNor
                                 // Binding to the chosen local endpoint makes the connection leave
                                 // from that address. This matters when the computer has more than
                                 // one network interface.
-                                tcpClient.Client.Bind((EndPoint)localEndpoint);
+                                tcpClient.Client.Bind(localEndpoint);
                                 System.Diagnostics.Debug.WriteLine("After binding, IsBound is " + tcpClient.Client.IsBound.ToString() + ", NoDelay is " + tcpClient.NoDelay.ToString() + " (and .Client.NoDelay is " + tcpClient.Client.NoDelay.ToString() + "), ExclusiveAddressUse is " + tcpClient.ExclusiveAddressUse.ToString() + ", (and .Client.ExclusiveAddressUse is " + tcpClient.Client.ExclusiveAddressUse.ToString() + "), Connected is " + tcpClient.Connected.ToString() + ".");
                             }
                             catch (SocketException se)

@@ -64,7 +64,7 @@ namespace DalroNor
 				// with it. Word counts above 16379 overflow the ushort and wrap.
 				dataLength = (ushort)(18 + (4 * firmware4ByteWordCount)); // NOTE: Update Command length HERE! (***)
 
-				command = (byte)0x46;
+				command = 0x46;
 
 				// Fixed at port 1 for firmware commands. The Whazzup command takes its port from
 				// the caller instead.

@@ -26,7 +26,7 @@ namespace DalroNor
 			bool dowork = true;
 
 			bool firstChunk = true;
-			byte type = (byte)0x00;
+			byte type = 0x00;
 
 			// Default length for types that declare none. It is only applied for types above 0x80,
 			// through the default case.
@@ -171,10 +171,10 @@ namespace DalroNor
 								type = buffer[6]; // stx, ee, ff, CC, !!!type!!, data[0]
 
 								// A type of 0x20 is a Whazzup reply that was coded as a Whazzup command.
-								if (type == (byte)0x20)
+								if (type == 0x20)
 								{
 									Debug.WriteLine("This is a undoubtedly a Whazzup reply that was mistakenly coded as a Whazzup command, so we've corrected this.");
-									type = (byte)0xA0;
+									type = 0xA0;
 								}
 
 								//
@@ -284,7 +284,7 @@ namespace DalroNor
 									case 0xA0:      // WHAZZUP_REPLY_STRUCTURE_MESSAGE_TYPE:        // (160)
 
 										// 6 extra bytes for its reply type header, plus its own dataLength field (bytes[4] + (bytes[5] * 256)).
-										minSize = 6 + (int)(buffer[4] | ((buffer[5] << 8) & 0x0000ff00));
+										minSize = 6 + (buffer[4] | ((buffer[5] << 8) & 0x0000ff00));
 										dowork = false;
 										System.Diagnostics.Debug.WriteLine("This is a Whazzup reply.  We're adding 6 to its dataLength field value of " + buffer[4].ToString() + " + (" + buffer[5].ToString() + " x 256) = " + minSize.ToString() + " bytes total message length.");
 
