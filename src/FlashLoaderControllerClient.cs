@@ -75,14 +75,11 @@ namespace DalroNor
         /// </returns>
         public int UpdateFirmware6000(byte[] localIpAddressBytes, byte[] controllerIpAddressBytes, string fileName)
         {
-            // The starting value is never returned as a result code; it is passed to
-            // PrepareFlashLoaderControllerClient below as the TCP port, so the flash loader is
-            // always reached on port 60001.
-            int result = 60001;
+            // The flash loader is always reached on TCP port 60001.
+            int flashLoaderTcpPort = 60001;
             int initializeResult = 0;
 
             // Declare and initialize local variables.
-            string firmwareFile = fileName;
             uint byteLengthOfFirmwareFile = 0;
             bool connectedToBootLoader = false;
             bool error = false;
@@ -99,14 +96,14 @@ namespace DalroNor
             // We'll need to transmit these packets of data to the boot loader.
 
             System.Diagnostics.Debug.WriteLine("Begin the process of doing a firmware update on the fluid controller at IP address xx.xx.xx.xx.");
-            System.Diagnostics.Debug.WriteLine("Examine the contents of firmware file '" + firmwareFile + "'.");
+            System.Diagnostics.Debug.WriteLine("Examine the contents of firmware file '" + fileName + "'.");
             ushort numberOfFirmwarePackets = 0;
             try
             {
                 int bytesRead;
                 
                 // Open the file stream for serial reading of the firmware file.
-                using (BinaryReader firmwareFileStream = new BinaryReader(File.Open(firmwareFile, FileMode.Open, FileAccess.Read, FileShare.Read)))
+                using (BinaryReader firmwareFileStream = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
                 {
                     int bufferLength = 228;
                     byte[] buffer = new byte[bufferLength];
@@ -154,10 +151,10 @@ namespace DalroNor
 
                 System.Diagnostics.Debug.WriteLine("Initialize a ControllerClient object for a client connection to the controller's command server or the boot loader server.");
 
-                // The third argument is the port number held in result (60001). The return value
-                // is always zero, so initializeResult carries no failure information.
-                initializeResult = PrepareFlashLoaderControllerClient(localIpAddressBytes, controllerIpAddressBytes, result);
-                System.Diagnostics.Debug.WriteLine("InitializeFlashLoaderControllerClient returned a result code of " + initializeResult + ".");
+                // The return value is always zero, so initializeResult carries no failure
+                // information.
+                initializeResult = PrepareFlashLoaderControllerClient(localIpAddressBytes, controllerIpAddressBytes, flashLoaderTcpPort);
+                System.Diagnostics.Debug.WriteLine("PrepareFlashLoaderControllerClient returned a result code of " + initializeResult + ".");
 
                 System.Diagnostics.Debug.WriteLine("Try up to " + maximumConnectAttempts.ToString() + " times to connect to the controller's command server or the boot loader server.");
                 // There are at most 6 passes. Each pass opens a connection and sends the initiate
@@ -317,7 +314,7 @@ namespace DalroNor
 
 
                 // Open the file stream for serial reading of the firmware file.
-                using (BinaryReader firmwareFileStream = new BinaryReader(File.Open(firmwareFile, FileMode.Open, FileAccess.Read, FileShare.Read)))
+                using (BinaryReader firmwareFileStream = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
                 {
                     int bytesRead;
                     int bufferLength = 228;
@@ -1024,11 +1021,9 @@ namespace DalroNor
                                 {
                                     try
                                     {
-                                        int bytesRead = 0;
-
                                         // Reading one byte at a time never takes more than
                                         // minimumBytesToRead bytes from the stream.
-                                        bytesRead += clientStream.Read(result, totalBytesRead, 1);
+                                        int bytesRead = clientStream.Read(result, totalBytesRead, 1);
                                         totalBytesRead += bytesRead;
 
                                         // The connection has been closed by the controller.
